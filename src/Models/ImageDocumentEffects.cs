@@ -1,0 +1,11 @@
+namespace Skeleton.Mobile.Framework.Data.SF.Models
+{
+    /// <summary>
+    /// Edits available on image documents.
+    /// </summary>
+    public enum ImageDocumentEffects
+    {
+        Crop,
+        Resize      
+    }
+}
