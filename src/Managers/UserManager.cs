@@ -189,9 +189,9 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
         {
             ClearUserData();
 
-            // A DateLogout still in the future means the server session is already over, so no
-            // server call is made. A null DateLogout compares false and also skips the server.
-            if (CurrentUser.DateLogout < DateTime.Now)
+            // A DateLogout still in the future means the server session is still running, so the
+            // server is told to end it. A past or null DateLogout means it is already over.
+            if (CurrentUser.DateLogout > DateTime.Now)
             {
                 IUserWebRepository repo = GetWebRepository();
                 try
