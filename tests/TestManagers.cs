@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Skeleton.Mobile.Framework.Data.Configuration;
@@ -61,13 +62,38 @@ namespace Skeleton.Mobile.Framework.Tests
         /// </summary>
         public OfflineLoginResult? OfflineAnswer { get; set; }
 
+        /// <summary>
+        /// The web service the manager talks to: the server, unless a test hands in another.
+        /// </summary>
+        public IUserWebRepository WebRepository { get; set; } = server;
+
         public override AbsConfigurationFactory ConfigurationFactory => factory;
 
-        protected override IUserWebRepository GetWebRepository() => server;
+        protected override IUserWebRepository GetWebRepository() => WebRepository;
 
         protected override Task<OfflineLoginResult> OfflineLogin(string username, string password)
         {
             return OfflineAnswer == null ? base.OfflineLogin(username, password) : Task.FromResult(OfflineAnswer.Value);
+        }
+    }
+
+    /// <summary>
+    /// The server, except that LoginDetail answers with no user, as a web service may.
+    /// </summary>
+    public class NoUserDetailRepository : DispatchProxy
+    {
+        private SFServer server;
+
+        public static IUserWebRepository Around(SFServer server)
+        {
+            IUserWebRepository repository = Create<IUserWebRepository, NoUserDetailRepository>();
+            ((NoUserDetailRepository)(object)repository).server = server;
+            return repository;
+        }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            return method.Name == nameof(IUserWebRepository.LoginDetail) ? Task.FromResult<User>(null) : method.Invoke(server, args);
         }
     }
 

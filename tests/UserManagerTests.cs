@@ -33,6 +33,10 @@ namespace Skeleton.Mobile.Framework.Tests
             Assert.True(await Users.Login("ann", "secret", false, Token));
             Assert.Equal("Ann Example", Users.CurrentUser.UserDisplayName);
             Assert.True(Users.CurrentUser.DateLogout > DateTime.Now);
+
+            Users.WebRepository = NoUserDetailRepository.Around(Server);
+            Assert.False(await Users.Login("ann", "secret", false, Token));
+            Assert.Null(Users.CurrentUser);
         }
 
         [Theory]
@@ -54,8 +58,10 @@ namespace Skeleton.Mobile.Framework.Tests
             await SignIn(isPersistent: true);
 
             Device.Instance = new Device(AppSignature, 3, SettingsFile);
-            Users = new TestUserManager(Server, Factory);
+            Users = new TestUserManager(Server, Factory) { WebRepository = NoUserDetailRepository.Around(Server) };
+            Assert.False(await Users.TryPermanentLogin(Token));
 
+            Users.WebRepository = Server;
             Assert.True(await Users.TryPermanentLogin(Token));
             Assert.Equal("ann", Users.CurrentUser.Username);
         }
@@ -84,6 +90,11 @@ namespace Skeleton.Mobile.Framework.Tests
 
             Assert.Null(await LoginAssistant<User>.CheckAndRefreshLogin(Token));
             Assert.True(Users.CurrentUser.DateLogout > before.Value.AddMinutes(5));
+
+            Server.SessionLength = TimeSpan.FromMinutes(10);
+            Assert.True(await Users.Login("ann", "secret", false, Token));
+            Users.WebRepository = NoUserDetailRepository.Around(Server);
+            Assert.NotNull(await LoginAssistant<User>.CheckAndRefreshLogin(Token));
         }
 
         [Fact]
@@ -163,16 +174,31 @@ namespace Skeleton.Mobile.Framework.Tests
             Assert.Empty(Server.Subscriptions);
         }
 
-        [Fact]
-        public async Task Logout_EndsTheRunningSessionOnTheServerAndForgetsTheRememberedLogin()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task Logout_EndsTheRunningSessionOnTheServerAndForgetsTheRememberedLogin(bool dateLogoutInUTC)
         {
-            await SignIn(isPersistent: true);
-            Guid idLogin = Users.CurrentUser.IdLogin;
+            // With DateLogout in UTC, the device's clock stands two hours ahead of UTC.
+            string timeZone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", dateLogoutInUTC ? "Etc/GMT-2" : timeZone);
+            TimeZoneInfo.ClearCachedData();
+            Factory.SFMConfiguration.DateLogoutInUTC = dateLogoutInUTC;
+            try
+            {
+                await SignIn(isPersistent: true);
+                Guid idLogin = Users.CurrentUser.IdLogin;
 
-            Assert.True(await Users.Logout(Token));
-            Assert.False(Users.IsUserLogin);
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Server.RefreshLogin(idLogin, Token));
-            Assert.False(await Users.TryPermanentLogin(Token));
+                Assert.True(await Users.Logout(Token));
+                Assert.False(Users.IsUserLogin);
+                await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Server.RefreshLogin(idLogin, Token));
+                Assert.False(await Users.TryPermanentLogin(Token));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", timeZone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         #endregion

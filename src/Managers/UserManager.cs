@@ -190,8 +190,10 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
             ClearUserData();
 
             // A DateLogout still in the future means the server session is still running, so the
-            // server is told to end it. A past or null DateLogout means it is already over.
-            if (CurrentUser.DateLogout > DateTime.Now)
+            // server is told to end it. A past or null DateLogout, or no user, means it is already
+            // over. A DateLogout in UTC is compared with the time in UTC.
+            DateTime now = ConfigurationFactory.SFMConfiguration.DateLogoutInUTC ? DateTime.UtcNow : DateTime.Now;
+            if (CurrentUser?.DateLogout > now)
             {
                 IUserWebRepository repo = GetWebRepository();
                 try
@@ -548,8 +550,7 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
         {
             try
             {
-                await LoadUserDetail(token);
-                return null;
+                return await LoadUserDetail(token) ? null : new VerificationException("The server returned no login");
             }
             catch (Exception ex)
             {
@@ -559,9 +560,8 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
         }
 
         /// <summary>
-        /// Returns null on success and also when the server gives no IdLogin or no user detail, so
-        /// Login reports success even though CurrentUser may be null. Errors are returned, not
-        /// reported, so Login can choose the offline path.
+        /// Returns null on success, and an error when the server gives no login data, no IdLogin or
+        /// no user detail. Errors are returned, not reported, so Login can choose the offline path.
         /// </summary>
         private async Task<Exception> OnlineLogin(string username, string password, bool isPersistent, CancellationToken token)
         {
@@ -594,11 +594,13 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
                             {
                                 StartLoginRefresh(CurrentUser.DateLogout.Value);
                             }
+
+                            return null;
                         }
                     }
                 }
 
-                return null;
+                return new VerificationException("The server returned no login");
             }
             catch (Exception ex)
             {
@@ -622,8 +624,9 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
                     {
                         StartLoginRefresh(CurrentUser.DateLogout.Value);
                     }
+                    return null;
                 }
-                return null;
+                return new VerificationException("The server returned no login");
             }
             catch (Exception ex)
             {
