@@ -93,8 +93,8 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
         {
             // A cached entry is trusted as is; it is never refreshed here, even if the server's
             // actions have changed since.
-            var tmplist = this.actions.FirstOrDefault(item => ((item.ItemId == id) && (item.TableId == idTable)));
-            if (tmplist == null)
+            var actionList = this.actions.FirstOrDefault(item => ((item.ItemId == id) && (item.TableId == idTable)));
+            if (actionList == null)
             {
                 if (!await LoadActions(id, idTable, token))
                 {
@@ -119,12 +119,12 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
         {
             // Never contacts the server, so a missing entry is answered with false rather than
             // loaded.
-            var tmplist = this.actions.FirstOrDefault(item =>
+            var actionList = this.actions.FirstOrDefault(item =>
                 (item.ItemId == id)
                 && (item.TableId == idTable)
             );
 
-            if (tmplist == null)
+            if (actionList == null)
             {
                 // The error is logged without being awaited, and the call still returns false.
                 Error.Log.ErrorLog.Instance.StartAddRecord(
@@ -134,7 +134,7 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
                 return false;
             }
 
-            return tmplist.Actions.FirstOrDefault(item => (item.ID == idAction)) != null;
+            return actionList.Actions.FirstOrDefault(item => (item.ID == idAction)) != null;
         }
         #endregion
 

@@ -143,8 +143,8 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
                     {
                         // LoadUsername returns null when nothing is stored, so
                         // PermanentOfflineLogin overrides must accept a null username.
-                        string Username = LoadUsername();
-                        OfflineLoginResult offlineResult = await PermanentOfflineLogin(idLoginPersistent.Value, Username);
+                        string username = LoadUsername();
+                        OfflineLoginResult offlineResult = await PermanentOfflineLogin(idLoginPersistent.Value, username);
 
                         switch (offlineResult)
                         {
@@ -643,11 +643,11 @@ namespace Skeleton.Mobile.Framework.Data.SF.Managers
 
         protected void SaveUserData(string s_idLoginPersistent, string username)
         {
-           Guid id_login;
+           Guid idLogin;
 
-           if(Guid.TryParse(s_idLoginPersistent, out id_login))
+           if(Guid.TryParse(s_idLoginPersistent, out idLogin))
            {
-               SaveUserData(id_login, username);
+               SaveUserData(idLogin, username);
            }
         }
 
